@@ -20,7 +20,7 @@ namespace Obsaria
     /// </summary>
     public abstract class BaseFieldPreviewer : ObsariaComponent
     {
-        protected Mesh _previewMesh = new();
+        protected Rhino.Geometry.Mesh _previewMesh = new();
 
         protected readonly List<Polyline> _contoursInside = new();
 

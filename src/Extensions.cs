@@ -15,7 +15,7 @@ namespace Obsaria
             );
         }
 
-        public static Rhino.Geometry.BoundingBox BoundingBox(this Obsaria.BoundingBox region)
+        public static Rhino.Geometry.BoundingBox BoundingBox(this Obsaria.Geometry.BoundingBox region)
         {
             return new Rhino.Geometry.BoundingBox(
                 new Point3d(region.Min.X, region.Min.Y, region.Min.Z),

@@ -54,7 +54,7 @@ namespace Obsaria
         {
             // The mesh and contours are cleared before any early return, so a failed solve draws
             // nothing stale.
-            _previewMesh = new Mesh();
+            _previewMesh = new Rhino.Geometry.Mesh();
             ClearContours();
             FieldGoo fieldGoo = null;
             Rectangle3d rect = Rectangle3d.Unset;
@@ -143,7 +143,7 @@ namespace Obsaria
             float rampScale = AutoRampScale(results, null, scale);
             _colourMap = new SignedRamp(rampScale, PresetColourMaps.SignedInterior, PresetColourMaps.SignedExterior);
 
-            var mesh = new Mesh();
+            var mesh = new Rhino.Geometry.Mesh();
             for (int i = 0; i < points.Length; i++)
             {
                 // Vertex colours are added in the same order as the vertices, keeping results[i]

@@ -78,7 +78,7 @@ namespace Obsaria
             Rhino.Geometry.BoundingBox bb = polylineData.BoundingBox;
             // The bounding box is set from the polyline's own extent, and it keeps the original Z
             // range even though the vertices were flattened.
-            polygon.BoundingBox = new Obsaria.BoundingBox(
+            polygon.BoundingBox = new Obsaria.Geometry.BoundingBox(
                 new Vector3(bb.Min.X, bb.Min.Y, bb.Min.Z),
                 new Vector3(bb.Max.X, bb.Max.Y, bb.Max.Z));
 

@@ -22,7 +22,7 @@ namespace Obsaria
         public Mesh_RemeshSharp()
           : base(
               name: "Remesh Sharp",
-              abbreviation: "RemeshSharp",
+              nickname: "RemeshSharp",
               description: "Ridge-aware adaptive surface remeshing — preserves sharp features and grades triangle size by curvature.",
               category: "Obsaria",
               subCategory: "5. Remesh")

@@ -13,7 +13,7 @@ namespace Obsaria
         public Mesh_RemeshSmooth()
           : base(
               name: "Remesh Smooth",
-              abbreviation: "RemeshSmooth",
+              nickname: "RemeshSmooth",
               description: "Smooth, uniform remeshing — uniform triangle sizing via Lloyd / Newton relaxation.",
               category: "Obsaria",
               subCategory: "5. Remesh")

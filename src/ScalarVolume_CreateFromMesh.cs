@@ -30,7 +30,7 @@ public class ScalarVolume_CreateFromMesh : ObsariaComponent
   }
   protected override void SolveInstance(IGH_DataAccess DA)
   {
-    Mesh mesh = null!;
+    Rhino.Geometry.Mesh mesh = null!;
     double voxelSize = 1;
     double bandwidth = 3;
 

@@ -42,7 +42,7 @@ public class ScalarVolume_GenerateMesh : ObsariaComponent
     if (!DA.GetData(3, ref relaxTriangle)) return;
 
     // The inputs are doubles narrowed to floats for the mesher.
-    Mesh mesh = volume.GenerateMesh((float)isovalue, (float)adaptivity, relaxTriangle);
+    Rhino.Geometry.Mesh mesh = volume.GenerateMesh((float)isovalue, (float)adaptivity, relaxTriangle);
     // CleanMesh alters the generated mesh in place before it is output.
     Utilities.CleanMesh(mesh);
 

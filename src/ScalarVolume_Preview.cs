@@ -166,7 +166,7 @@ public class ScalarVolume_Preview : BaseFieldPreviewer
             PresetColourMaps.SignedExterior
         );
 
-        var mesh = new Mesh();
+        var mesh = new Rhino.Geometry.Mesh();
         for (int iy = 0; iy < ny; iy++)
         {
             for (int ix = 0; ix < nx; ix++)

@@ -15,7 +15,7 @@ namespace Obsaria
         /// without faces are dropped, and normals are rebuilt last so they match the final
         /// topology.
         /// </summary>
-        public static void CleanMesh(Mesh mesh)
+        public static void CleanMesh(Rhino.Geometry.Mesh mesh)
         {
             mesh.Faces.CullDegenerateFaces();
             mesh.Vertices.CullUnused();
@@ -25,7 +25,7 @@ namespace Obsaria
 
         // Orients the output with respect to the reference (flips it when the
         // area-weighted normals disagree overall).
-        public static void MatchOrientation(Mesh output, Mesh reference)
+        public static void MatchOrientation(Rhino.Geometry.Mesh output, Rhino.Geometry.Mesh reference)
         {
             // Null or empty meshes are left unchanged.
             if (output == null || reference == null)
@@ -80,7 +80,7 @@ namespace Obsaria
         /// A quad is split along the A–C diagonal into two triangles; this is exact only when the
         /// quad is planar.
         /// </summary>
-        private static double FaceArea(Mesh mesh, int faceIndex)
+        private static double FaceArea(Rhino.Geometry.Mesh mesh, int faceIndex)
         {
             MeshFace face = mesh.Faces[faceIndex];
             Point3d p0 = mesh.Vertices.Point3dAt(face.A);

@@ -157,7 +157,7 @@ namespace Obsaria
                 SectionPlane p = plane;
                 // The check mark shows the current plane, and choosing an item calls Select for
                 // that item's plane.
-                GH_DocumentObject.Menu_AppendItem((System.Windows.Forms.ToolStrip)menu, label, (EventHandler)((s, e) => this.section.Select((IGH_Component)this, p)), true, this.section.IsSelected(p));
+                GH_DocumentObject.Menu_AppendItem((System.Windows.Forms.ToolStrip)menu, label, (EventHandler)((s, e) => this.section.Select(this, p)), true, this.section.IsSelected(p));
             }
         }
 

@@ -486,9 +486,9 @@ namespace Obsaria
         /// <summary>
         /// Returns the volume as a Rhino mesh.
         /// </summary>
-        public Rhino.Geometry.Mesh GenerateMesh(float isovalue,
-                                                float adaptivity,
-                                                bool relaxDisorientatedTriangles)
+        public Rhino.Geometry.Mesh GenerateMesh(float isovalue = 0,
+                                                float adaptivity = 0,
+                                                bool relaxDisorientatedTriangles = false)
         {
             using Mesh mesh = GenerateInternalMesh(isovalue,
                                                    adaptivity,

@@ -1456,18 +1456,4 @@ namespace Obsaria.Licensing
             return null;
         }
     }
-
-    public sealed class LicenseOperationOutcome
-    {
-        public bool Succeeded { get; set; }
-        public LicenseState State { get; set; }
-        public string Message { get; set; }
-
-        /// <summary>
-        /// True when the message must be shown even though <see cref="Succeeded"/> is
-        /// true — the licence works, but saving it failed, so the customer is told
-        /// they may be asked to activate again.
-        /// </summary>
-        public bool CarriesWarning { get; set; }
-    }
 }
