@@ -52,12 +52,22 @@ namespace Grasshopper.GUI
 
         public event TextChangedEventHandler TextChanged;
 
+        private string m_text;
+
         /// <summary>Adds a text box holding <paramref name="text"/> to <paramref name="menu"/>.</summary>
         public GH_MenuTextBox(ToolStrip menu, string text, bool lockOnFocus)
         {
-            TextBoxItem = new ToolStripTextBox { Text = text ?? string.Empty };
+            m_text = text ?? string.Empty;
+            TextBoxItem = new ToolStripTextBox { Text = m_text };
             TextBoxItem.KeyDown += (s, e) => KeyDown?.Invoke(this, e);
-            TextBoxItem.TextChanged += (s, e) => TextChanged?.Invoke(this, TextBoxItem.Text);
+            // Only real edits are reported, not the toolkit re-setting the same text.
+            TextBoxItem.TextChanged += (s, e) =>
+            {
+                if (TextBoxItem.Text == m_text)
+                    return;
+                m_text = TextBoxItem.Text;
+                TextChanged?.Invoke(this, m_text);
+            };
             menu.Items.Add(TextBoxItem);
         }
 
