@@ -65,30 +65,35 @@ public class FieldTests
     }
 
     [Theory]
-    [InlineData("3D", -1.0, 1.902439f)]      // (1/9.25 + 3/11.25) / (1/9.25 + 1/11.25)
-    [InlineData("2D (XY)", -1.0, 1.2f)]      // Z is ignored: d = 0.5 and 1.5
-    [InlineData("3D", 2.0, -5f)]             // the nearest sample is 3.04 away, past Max Distance
-    public void FieldFromPointsBlendsTheNearestSamples(string mode, double maxDistance, float expected)
+    [InlineData("3D", 5, -1.0, 1.902439f)]      // (1/9.25 + 3/11.25) / (1/9.25 + 1/11.25)
+    [InlineData("2D (XY)", 5, -1.0, 1.2f)]      // Z is ignored: d = 0.5 and 1.5
+    [InlineData("3D", 5, 2.0, -5f)]             // the nearest sample is 3.04 away, past Max Distance
+    [InlineData("3D", 1, -1.0, 1f)]             // one neighbour: the nearest sample's value
+    public void FieldFromPointsBlendsTheNearestSamples(string mode, int nearest, double maxDistance, float expected)
     {
         var component = new Field_FromPoints();
         Click(component, mode);
         var points = new[] { new Point3d(0, 0, 0), new Point3d(2, 0, 0) };
-        Host.Solve(component, points, new[] { 1.0, 3.0 }, -5.0, 5, maxDistance);
+        Host.Solve(component, points, new[] { 1.0, 3.0 }, -5.0, nearest, maxDistance);
 
         Assert.Equal(expected, OutputAt(component, 0.5, 0, 3), 4);
         Assert.Equal(1f, OutputAt(component, 0, 0, 0), 4);
     }
 
     [Theory]
-    [InlineData(typeof(Field_Add), 1f)]
-    [InlineData(typeof(Field_Subtract), 5f)]
-    [InlineData(typeof(Field_Multiply), -6f)]
-    [InlineData(typeof(Field_Divide), -1.5f)]
+    [InlineData(typeof(Field_Add), 5f)]        // list inputs: X, Y and 4
+    [InlineData(typeof(Field_Multiply), -24f)]
     [InlineData(typeof(Field_Min), -2f)]
-    [InlineData(typeof(Field_Max), 3f)]
-    public void TwoFieldComponentsCombineValues(Type type, float expected)
+    [InlineData(typeof(Field_Max), 4f)]
+    [InlineData(typeof(Field_Subtract), 5f)]   // two inputs: X and Y
+    [InlineData(typeof(Field_Divide), -1.5f)]
+    public void ArithmeticComponentsCombineValues(Type type, float expected)
     {
-        var component = Host.Solve((GH_Component)Activator.CreateInstance(type), Goo(Field.X()), Goo(Field.Y()));
+        var component = (GH_Component)Activator.CreateInstance(type);
+        if (component is FieldLISOComponent)
+            Host.Solve(component, (object)new[] { Goo(Field.X()), Goo(Field.Y()), Goo(Field.Constant(4f)) });
+        else
+            Host.Solve(component, Goo(Field.X()), Goo(Field.Y()));
         Assert.Equal(expected, OutputAt(component, 3, -2, 0), 5);
     }
 
@@ -115,8 +120,8 @@ public class FieldTests
     [Theory]
     [InlineData("Linear", 0.5f, false)]
     [InlineData("Smoothstep", 0.3125f, null)]   // 2·(3t² − 2t³), t = 0.25
-    [InlineData("Sigmoid", 0.0903533f, 6.0)]    // 2·(0.5 + 0.5·tanh(−1.5)/tanh(3))
-    [InlineData("Gamma", 0.125f, 2.0)]          // 2·0.25²
+    [InlineData("Sigmoid", 0.2099872f, 4.0)]    // 2·(0.5 + 0.5·tanh(4·(0.25 − 0.5))/tanh(2))
+    [InlineData("Gamma", 0.03125f, 3.0)]        // 2·0.25³
     public void RemapValuesFollowsItsCurve(string mode, float expected, object control)
     {
         var component = new Field_RemapValues();
@@ -132,8 +137,8 @@ public class FieldTests
     }
 
     [Theory]
-    [InlineData("Sigmoid", "Steepness", 0.0903533f)]
-    [InlineData("Gamma", "Exponent", 0.125f)]
+    [InlineData("Sigmoid", "Steepness", 0.0903533f)]  // default steepness 6: 2·(0.5 + 0.5·tanh(−1.5)/tanh(3))
+    [InlineData("Gamma", "Exponent", 0.125f)]         // default exponent 2: 2·0.25²
     public void RemapValuesReadBackKeepsItsModeAndControl(string mode, string control, float expected)
     {
         var saved = new Field_RemapValues();
@@ -144,7 +149,7 @@ public class FieldTests
         var read = new Field_RemapValues();
         read.Read(chunk);
         Assert.Equal(mode, read.Message);
-        Assert.Equal(control, read.Params.Input.Last().Name);
+        Assert.Equal(control, Assert.IsType<Param_Number>(read.Params.Input.Last()).Name);
 
         read.Params.Input.Last().CollectData();
         Host.Solve(read, Goo(Field.X()), 0.0, 1.0, 0.0, 2.0);
