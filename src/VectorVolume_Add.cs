@@ -46,10 +46,10 @@ namespace Obsaria
                 return;
             }
 
-            // A grid mismatch is only noted with a Blank message and does not stop the addition;
+            // A grid mismatch is only noted with a Remark and does not stop the addition;
             // how it is resolved depends on Add.
             string mismatch = VoxelMatch.Mismatch(a.Value, b.Value);
-            if (mismatch != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Blank, mismatch);
+            if (mismatch != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, mismatch);
 
             // The operand order is A then B, matching the inputs.
             DA.SetData(0, new VectorVolumeGoo(a.Value.Add(b.Value)));

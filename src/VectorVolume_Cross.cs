@@ -47,9 +47,9 @@ namespace Obsaria
                 return;
             }
 
-            // A mismatch is only noted with a Blank message and does not stop the cross product.
+            // A mismatch is only noted with a Remark and does not stop the cross product.
             string mismatch = VoxelMatch.Mismatch(a.Value, b.Value);
-            if (mismatch != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Blank, mismatch);
+            if (mismatch != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, mismatch);
 
             // The cross product is not commutative: swapping A and B negates every result vector.
             DA.SetData(0, new VectorVolumeGoo(a.Value.Cross(b.Value)));

@@ -215,11 +215,14 @@ OBS_EXPORT void* VectorVolume_CreateFromPoints(const V3* pts, const V3* vecs, ui
             bmax = bmax + pad;
         }
         auto g = newGrid(math::Transform::createLinearTransform(vs));
-        Coord lo(int(std::ceil(std::min(bmin.x, bmax.x) / vs - 1e-4f)), int(std::ceil(std::min(bmin.y, bmax.y) / vs - 1e-4f)),
-                 int(std::ceil(std::min(bmin.z, bmax.z) / vs - 1e-4f)));
-        Coord hi(int(std::floor(std::max(bmin.x, bmax.x) / vs + 1e-4f)), int(std::floor(std::max(bmin.y, bmax.y) / vs + 1e-4f)),
-                 int(std::floor(std::max(bmin.z, bmax.z) / vs + 1e-4f)));
-        if (hi.x() < lo.x() || hi.y() < lo.y() || hi.z() < lo.z()) return nullptr;
+        const float mn[3] = {std::min(bmin.x, bmax.x), std::min(bmin.y, bmax.y), std::min(bmin.z, bmax.z)};
+        const float mx[3] = {std::max(bmin.x, bmax.x), std::max(bmin.y, bmax.y), std::max(bmin.z, bmax.z)};
+        Coord lo, hi;
+        for (int a = 0; a < 3; ++a) {
+            lo[a] = int(std::ceil(mn[a] / vs - 1e-4f));
+            hi[a] = int(std::floor(mx[a] / vs + 1e-4f));
+            if (hi[a] < lo[a]) lo[a] = hi[a] = int(std::lround(0.5f * (mn[a] + mx[a]) / vs));  // thinner than a voxel
+        }
         g->denseFill(CoordBBox(lo, hi), Vec3s(0.0f), true);
         KdTree kd(pts, n);
         const size_t k = std::min<size_t>(n, 8);

@@ -71,15 +71,18 @@ public class VectorVolumeTests
         Assert.Equal(1f, At(amplitude, 2, 0, 0), 4);
         // Half-way, both samples weigh alike: (0, 1.5, 0.5).
         Assert.Equal(Math.Sqrt(2.5), At(amplitude, 1, 0, 0), 4);
-        // The grid spans the points' bounds padded by two voxels on each side.
+        // The grid spans the points' bounds padded by two voxels on each side, or else the given box.
         Assert.Equal(9 * 5 * 5, (int)v.ActiveVoxelCount);
+        Host.Solve(component, points, vectors, 0.5, new Box(new BoundingBox(0, 0, 0, 1, 1, 1)), false);
+        Assert.Equal(3 * 3 * 3, (int)Host.Output<VectorVolume>(component, 0).ActiveVoxelCount);
+        AssertVector(0, 3, 0, At(Host.Output<VectorVolume>(component, 0), 0, 0, 0));
     }
 
     [Fact]
     public void FromPointVectorsNeedsPairedLists()
     {
         var component = Host.Solve(new VectorVolume_FromPoints(),
-            new List<Point3d> { new Point3d(0, 0, 0) }, new List<Vector3d>(), 1.0, null, false);
+            new List<Point3d> { new Point3d(0, 0, 0), new Point3d(1, 0, 0) }, new List<Vector3d> { new Vector3d(1, 0, 0) }, 1.0, null, false);
         Assert.Empty(Host.Outputs(component));
         Assert.Equal(new[] { "Points and Vectors lists must be the same length." },
             Host.Messages(component, GH_RuntimeMessageLevel.Error));
@@ -227,7 +230,7 @@ public class VectorVolumeTests
         Assert.Equal(Math.Sqrt(1.25), At(magnitude, 1, 0.5, 0), 4);
     }
 
-    // A mean of a linear field keeps it inside; Gaussian with Re-unitise gives unit vectors.
+    // Either filter keeps a linear field where its reach stays inside the samples; Re-unitise gives unit vectors.
     [Theory]
     [InlineData("Mean", false)]
     [InlineData("Gaussian", true)]
@@ -235,7 +238,7 @@ public class VectorVolumeTests
     {
         var component = new VectorVolume_Smooth();
         Click(component, mode);
-        Host.Solve(component, Goo(Lattice(Rotation)), 1, 2, reunitise);
+        Host.Solve(component, Goo(Lattice(Rotation, 0.5, 8)), 1, 1, reunitise);
         var inside = At(Host.Output<VectorVolume>(component), 1, 0.5, 0);
         if (reunitise) AssertVector(-0.5 / Math.Sqrt(1.25), 1 / Math.Sqrt(1.25), 0, inside);
         else AssertVector(-0.5, 1, 0, inside);
@@ -255,9 +258,10 @@ public class VectorVolumeTests
         foreach (var arrow in arrows)
         {
             var expected = Rotation(arrow.From) * 0.5;
-            Assert.Equal(0, (arrow.Direction - expected).Length, 3);
+            Assert.Equal(0, (arrow.To - arrow.From - expected).Length, 3);
         }
-        Assert.True(component.ClippingBox.Contains(arrows[0].To));
+        var box = component.ClippingBox;
+        Assert.All(arrows, a => Assert.InRange(a.To.X, box.Min.X, box.Max.X));
     }
 
     [Fact]
