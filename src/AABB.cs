@@ -98,6 +98,12 @@ namespace Obsaria
                 min.Z = Math.Min(Min.Z, other.Min.Z);
                 max.Z = Math.Max(Max.Z, other.Max.Z);
             }
+            else if (Is2D && !other.Is2D)
+            {
+                // A flat box takes the solid box's Z range, so the solid stays bounded.
+                min.Z = other.Min.Z;
+                max.Z = other.Max.Z;
+            }
         }
 
         /// <summary>

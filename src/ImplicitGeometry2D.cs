@@ -262,11 +262,12 @@ namespace Obsaria
 
             AABB loftedAABB = new AABB(aMin, aMax);
             loftedAABB.Union(new AABB(bMin, bMax));
+            // The bulge swells the middle past both profiles, by up to its value at the centre.
+            loftedAABB = Grown(loftedAABB, bulge.EvaluateAtPoint(new Vector3((loftedAABB.Min.X + loftedAABB.Max.X) / 2, (loftedAABB.Min.Y + loftedAABB.Max.Y) / 2, (treeAHeight + treeBHeight) / 2)));
 
-            // Z is forced to A's height for min and B's height for max, so that order holds even
-            // if the union sorted the heights the other way.
-            loftedAABB.Min = new Vector3(loftedAABB.Min.X, loftedAABB.Min.Y, aMin.Z);
-            loftedAABB.Max = new Vector3(loftedAABB.Max.X, loftedAABB.Max.Y, bMax.Z);
+            // Z spans both heights, whichever profile sits higher.
+            loftedAABB.Min = new Vector3(loftedAABB.Min.X, loftedAABB.Min.Y, Math.Min(treeAHeight, treeBHeight));
+            loftedAABB.Max = new Vector3(loftedAABB.Max.X, loftedAABB.Max.Y, Math.Max(treeAHeight, treeBHeight));
 
             retval.BoundingBox = new BoundingBox(loftedAABB.Min, loftedAABB.Max);
             // Orientation runs after the bounds are set, so the box is built in the local frame

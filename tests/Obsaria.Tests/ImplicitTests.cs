@@ -1,8 +1,6 @@
 using System.Reflection;
 using System.Windows.Forms;
-using Grasshopper.GUI;
 using Grasshopper.Kernel.Data;
-using Grasshopper.Kernel.Types;
 using Rhino.Display;
 
 namespace Obsaria.Tests;
@@ -173,14 +171,14 @@ public class ImplicitTests
     [Fact]
     public void ImplicitFromMeshIsSignedWhenClosedAndUnsignedWhenOpen()
     {
-        var component = Host.Solve(new Implicit_FromMesh(), new[] { Cube(closed: true) });
+        var component = Host.Solve(new Implicit_FromMesh(), new List<Rhino.Geometry.Mesh> { Cube(closed: true) });
         var closed = Geo(component);
         Assert.Equal(-0.5f, At(closed, 0.5, 0.5, 0.5), 4);
         Assert.Equal(-0.1f, At(closed, 0.5, 0.5, 0.9), 4);
         Assert.Equal(1f, At(closed, 0.5, 0.5, 2), 4);
         Assert.Equal((0, 0, 0, 1, 1, 1), Corners(closed.AABB));
 
-        Host.Solve(component, new[] { Cube(closed: false) });
+        Host.Solve(component, new List<Rhino.Geometry.Mesh> { Cube(closed: false) });
         var open = Geo(component);
         Assert.Contains("Input mesh is not closed; the resulting implicit's inside/outside (signed distance) may be unreliable or degenerate.",
             Host.Messages(component, GH_RuntimeMessageLevel.Warning));
@@ -191,7 +189,7 @@ public class ImplicitTests
     [Fact]
     public void ImplicitFromMeshUnionsAListOfMeshes()
     {
-        var both = Geo(Host.Solve(new Implicit_FromMesh(), new[] { Cube(closed: true), Cube(closed: true, dx: 3) }));
+        var both = Geo(Host.Solve(new Implicit_FromMesh(), new List<Rhino.Geometry.Mesh> { Cube(closed: true), Cube(closed: true, dx: 3) }));
         Assert.Equal(-0.5f, At(both, 0.5, 0.5, 0.5), 4);
         Assert.Equal(-0.5f, At(both, 3.5, 0.5, 0.5), 4);
         Assert.Equal(1f, At(both, 2, 0.5, 0.5), 4);
@@ -330,6 +328,21 @@ public class ImplicitTests
             Assert.Equal(-1f, At(union, 3 * i, 0, 0), 4);
         Assert.Equal(0.5f, At(union, 1.5, 0, 0), 4);
         Assert.Equal((-1, -1, -1, 3 * count - 2, 1, 1), Corners(union.AABB));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void UnionOfAFlatAndASolidShapeBoundsTheSolidInEitherOrder(bool flatFirst)
+    {
+        var circle = ImplicitGeometry2D.Circle(new Vector3(10, 0, 0), 1);
+        var sphere = Sphere(0, 0, 10, 2);
+        var members = flatFirst ? new List<object> { circle, sphere } : new List<object> { sphere, circle };
+        var union = Geo(Host.Solve(new Implicit_Union(), members, null));
+
+        Assert.Equal(-2f, At(union, 0, 0, 10), 4);
+        Assert.Equal(-1f, At(union, 10, 0, 10), 4);
+        Assert.Equal((-2, -2, 8, 11, 2, 12), Corners(union.AABB));
     }
 
     [Fact]
