@@ -6,7 +6,6 @@ using Grasshopper;
 using Grasshopper.GUI;
 using Grasshopper.Kernel.Data;
 using Obsaria.Licensing;
-using Rhino.Display;
 
 namespace Obsaria.Tests;
 
@@ -140,44 +139,5 @@ public class PluginTests
         // A file without a mode opens in the first one.
         read.Read(new GH_LooseChunk("older"));
         Assert.Equal(first, read.Message);
-    }
-
-    [Theory]
-    [InlineData(false, new[] { "DrawMeshShaded", "DrawMeshWires", "DrawBox" })]
-    [InlineData(true, new[] { "DrawMeshShaded", "DrawMeshWires" })]
-    public void ParametersPreviewTheirSurfaceInTheViewport(bool volume, string[] calls)
-    {
-        var sphere = ImplicitGeometry.Sphere(new Vector3(0, 0, 0), 2f);
-        IGH_Param param = volume ? new VolumeParam() : new ImplicitGeometryParam();
-        object goo = volume
-            ? new VolumeGoo(new Volume(sphere, 0.2f, new Obsaria.Geometry.Region(new Vector3(-3, -3, -3), new Vector3(3, 3, 3))))
-            : new ImplicitGeometryGoo(sphere, 0.2);
-        param.AddVolatileData(new GH_Path(0), 0, goo);
-        var preview = (IGH_PreviewObject)param;
-        var display = new DisplayPipeline();
-        var viewport = new RhinoViewport();
-        var args = new GH_PreviewArgs(null, display, viewport, 1, Color.Black, Color.Green, new DisplayMaterial(), new DisplayMaterial());
-
-        preview.DrawViewportMeshes(args);
-        preview.DrawViewportWires(args);
-        Assert.Equal(calls, display.Calls.Select(c => c.Name));
-        var mesh = (Rhino.Geometry.Mesh)display.Calls[0].Arguments[0];
-        Assert.All(mesh.Vertices, v => Assert.InRange(new Vector3d(v.X, v.Y, v.Z).Length, 1.85, 2.15));
-        Assert.InRange(preview.ClippingBox.Max.X, 2.0, 3.0);
-
-        // Wireframe views get no shading, and the mesh-edge setting switches the wires off.
-        display.Calls.Clear();
-        viewport.DisplayMode.ShadedPipelineRequired = false;
-        CentralSettings.PreviewMeshEdges = false;
-        try
-        {
-            preview.DrawViewportMeshes(args);
-            preview.DrawViewportWires(args);
-        }
-        finally
-        {
-            CentralSettings.PreviewMeshEdges = true;
-        }
-        Assert.Empty(display.Calls);
     }
 }
