@@ -86,12 +86,11 @@ public class ScalarVolume_Normalise : VolumeSISOComponent
             return;
         }
 
-        // A negative Iterations wraps on the uint cast to a very large count, so the input is
-        // passed unclamped; 0 becomes 0 iterations.
+        // Negative counts are clamped to 0 before the cast, since a cast to uint would wrap them.
         Volume output = Volume.SolveEikonalEquation(
             volume!.Value,
             (float)isovalue,
-            (uint)iterations,
+            (uint)Math.Max(0, iterations),
             isSDF,
             dense
         );

@@ -76,9 +76,10 @@ public class ScalarVolume_Preview : BaseFieldPreviewer
     /// <inheritdoc />
     protected override void SolveInstance(IGH_DataAccess DA)
     {
-        // Contours are cleared first so an early return below leaves no stale isolines from a
-        // previous solve.
+        // Contours and the section mesh are cleared first so an early return below leaves nothing
+        // stale from a previous solve.
         ClearContours();
+        _previewMesh = new Rhino.Geometry.Mesh();
 
         Volume? volume = null;
         if (!DA.GetData(0, ref volume) || volume == null)

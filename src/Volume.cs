@@ -539,9 +539,9 @@ namespace Obsaria
         /// <param name="other">Volume to perform a union with.</param>
         public void UnionInPlace(Volume other)
         {
-            // Changes this volume's grid, but the cached AABB is not updated, so it may no longer
-            // match the active voxels.
+            // Changes this volume's grid, so the cached AABB is taken again from the active voxels.
             ScalarVolume_UnionInPlace(registry_handle, other.registry_handle);
+            aabb = ComputeAabbFromActiveVoxels();
         }
 
         /// <summary>

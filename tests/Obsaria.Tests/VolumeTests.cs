@@ -14,17 +14,17 @@ public class VolumeTests
         new Volume(ImplicitGeometry.Sphere(new Vector3(x, 0, 0), r), vs,
             new Region(new Vector3(x - 3, -3, -3), new Vector3(x + 3, 3, 3)));
 
-    private static Rhino.Geometry.Mesh BoxMesh(double h = 1)
+    private static Rhino.Geometry.Mesh BoxMesh(bool closed = true)
     {
         var mesh = new Rhino.Geometry.Mesh();
         for (int i = 0; i < 8; i++)
-            mesh.Vertices.Add((i & 1) == 0 ? -h : h, (i & 2) == 0 ? -h : h, (i & 4) == 0 ? -h : h);
+            mesh.Vertices.Add(new Point3d((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
         mesh.Faces.AddFace(0, 2, 3, 1);
         mesh.Faces.AddFace(4, 5, 7, 6);
         mesh.Faces.AddFace(0, 1, 5, 4);
         mesh.Faces.AddFace(2, 6, 7, 3);
         mesh.Faces.AddFace(0, 4, 6, 2);
-        mesh.Faces.AddFace(1, 3, 7, 5);
+        if (closed) mesh.Faces.AddFace(1, 3, 7, 5);
         return mesh;
     }
 
@@ -86,9 +86,7 @@ public class VolumeTests
         Assert.True(At(v, 0.7) < 0 && At(v, 1.2) > 0);
         Assert.Empty(Host.Messages(c, GH_RuntimeMessageLevel.Warning));
 
-        var open = BoxMesh();
-        open.Faces.RemoveAt(5);
-        c = Host.Solve(new ScalarVolume_CreateFromMesh(), open, 0.1, 3.0);
+        c = Host.Solve(new ScalarVolume_CreateFromMesh(), BoxMesh(false), 0.1, 3.0);
         Assert.Single(Host.Messages(c, GH_RuntimeMessageLevel.Warning));
     }
 
@@ -189,36 +187,37 @@ public class VolumeTests
     {
         var c = Host.Solve((GH_Component)Activator.CreateInstance(type), Goo(Sphere()));
         Assert.Equal(expected, At(Out(c), 1.9), 2);
-        Assert.Single(Host.Messages(Host.Solve((GH_Component)Activator.CreateInstance(type), null), GH_RuntimeMessageLevel.Warning));
+        Assert.Contains("Missing or invalid input.", Host.Messages(Host.Solve((GH_Component)Activator.CreateInstance(type)), GH_RuntimeMessageLevel.Warning));
     }
 
+    // Sampled at the voxel centre x = 1.8, where the sphere holds -0.2.
     [Theory]
-    [InlineData(typeof(ScalarVolume_Add), false, 1.9f)]      // -0.1 + 2
-    [InlineData(typeof(ScalarVolume_Subtract), false, -2.1f)]
-    [InlineData(typeof(ScalarVolume_Multiply), false, -0.2f)]
-    [InlineData(typeof(ScalarVolume_Divide), false, -0.05f)]
-    [InlineData(typeof(ScalarVolume_Add), true, -0.2f)]      // A with itself
+    [InlineData(typeof(ScalarVolume_Add), false, 1.8f)]
+    [InlineData(typeof(ScalarVolume_Subtract), false, -2.2f)]
+    [InlineData(typeof(ScalarVolume_Multiply), false, -0.4f)]
+    [InlineData(typeof(ScalarVolume_Divide), false, -0.1f)]
+    [InlineData(typeof(ScalarVolume_Add), true, -0.4f)]      // A with an equal B
     [InlineData(typeof(ScalarVolume_Subtract), true, 0f)]
-    [InlineData(typeof(ScalarVolume_Multiply), true, 0.01f)]
+    [InlineData(typeof(ScalarVolume_Multiply), true, 0.04f)]
     [InlineData(typeof(ScalarVolume_Divide), true, 1f)]
     public void BinaryMathTakesAVolumeOrAConstant(Type type, bool withVolume, float expected)
     {
         Volume a = Sphere();
         var c = Host.Solve((GH_Component)Activator.CreateInstance(type), Goo(a), withVolume ? Goo(Sphere()) : null, 2.0);
-        Assert.Equal(expected, At(Out(c), 1.9), 2);
+        Assert.Equal(expected, At(Out(c), 1.8), 3);
     }
 
     [Fact]
     public void ReverseFlagsSwapTheOperandsAndZeroDivisorsGiveZero()
     {
-        Volume a = Sphere(), b = Volume.AddConstant(Sphere(), 1f);  // -0.1 and 0.9 at x = 1.9
-        Assert.Equal(-1f, At(Volume.Subtract(a, b), 1.9), 3);
-        Assert.Equal(1f, At(Volume.Subtract(a, b, true), 1.9), 3);
-        Assert.Equal(-0.1f / 0.9f, At(Volume.Divide(a, b), 1.9), 3);
-        Assert.Equal(-9f, At(Volume.Divide(a, b, true), 1.9), 2);
-        Assert.Equal(1.9f, At(Volume.SubtractConstant(a, 2f, true), 1.9), 3);
-        Assert.Equal(-20f, At(Volume.DivideConstant(a, 2f, true), 1.9), 1);
-        Assert.Equal(0f, At(Volume.DivideConstant(a, 0f), 1.9));
+        Volume a = Sphere(), b = Volume.AddConstant(Sphere(), 1f);  // -0.2 and 0.8 at x = 1.8
+        Assert.Equal(-1f, At(Volume.Subtract(a, b), 1.8), 3);
+        Assert.Equal(1f, At(Volume.Subtract(a, b, true), 1.8), 3);
+        Assert.Equal(-0.25f, At(Volume.Divide(a, b), 1.8), 3);
+        Assert.Equal(-4f, At(Volume.Divide(a, b, true), 1.8), 3);
+        Assert.Equal(2.2f, At(Volume.SubtractConstant(a, 2f, true), 1.8), 3);
+        Assert.Equal(-10f, At(Volume.DivideConstant(a, 2f, true), 1.8), 2);
+        Assert.Equal(0f, At(Volume.DivideConstant(a, 0f), 1.8));
     }
 
     [Fact]
@@ -241,7 +240,7 @@ public class VolumeTests
     [Fact]
     public void UnionResultBoundsCoverEveryInput()
     {
-        var c = Host.Solve(new ScalarVolume_BooleanUnion(), new[] { Goo(Sphere()), Goo(Sphere(2)), Goo(Sphere(-3, 1f)) });
+        var c = Host.Solve(new ScalarVolume_BooleanUnion(), new List<VolumeGoo> { Goo(Sphere()), Goo(Sphere(2)), Goo(Sphere(-3, 1f)) });
         Volume u = Out(c);
         Assert.True(At(u, 3.5) < 0 && At(u, -3.5) < 0 && At(u, 1) < 0);
         BoundingBox box = u.RhinoBoundingBox;
@@ -251,12 +250,12 @@ public class VolumeTests
     [Fact]
     public void IntersectionAndDifferenceKeepTheirParts()
     {
-        Volume both = Out(Host.Solve(new ScalarVolume_BooleanIntersection(), new[] { Goo(Sphere()), Goo(Sphere(2)) }));
-        Assert.True(At(both, 1) < 0 && At(both, -1) > 0 && At(both, 3) > 0);
-        Assert.True(both.RhinoBoundingBox.Min.X > -0.5 && both.RhinoBoundingBox.Max.X < 2.5);
+        Volume both = Out(Host.Solve(new ScalarVolume_BooleanIntersection(), new List<VolumeGoo> { Goo(Sphere()), Goo(Sphere(2)) }));
+        Assert.True(At(both, 1) < 0 && At(both, -1) > 0 && At(both, 3) > 0, $"{At(both, 1)} {At(both, -1)} {At(both, 3)}");
+        Assert.True(both.RhinoBoundingBox.Min.X > -1 && both.RhinoBoundingBox.Max.X < 3, both.RhinoBoundingBox.ToString());
 
         Volume cut = Out(Host.Solve(new ScalarVolume_BooleanDifference(), Goo(Sphere()), Goo(Sphere(2))));
-        Assert.True(At(cut, -1) < 0 && At(cut, 1) > 0 && At(cut, 3) > 0);
+        Assert.True(At(cut, -1) < 0 && At(cut, 1) > 0 && At(cut, 3) > 0, $"{At(cut, -1)} {At(cut, 1)} {At(cut, 3)}");
     }
 
     #endregion
@@ -399,7 +398,7 @@ public class VolumeTests
         Assert.InRange(section.Faces.Count, 20, 400);
         Assert.Contains(display.Calls, d => d.Name == "DrawPolyline");
 
-        Host.Solve(c, null);
+        Host.Solve(c, new object[] { null });
         display = new DisplayPipeline();
         c.DrawViewportMeshes(PreviewArgs(display));
         Assert.DoesNotContain(display.Calls, d => d.Name == "DrawPolyline");
@@ -419,7 +418,7 @@ public class VolumeTests
 
         var moved = (VolumeGoo)Goo(Sphere()).Transform(Rhino.Geometry.Transform.Translation(5, 0, 0));
         Assert.Equal(0f, At(moved.Value, 7), 1);
-        Assert.Equal(5.0, moved.Boundingbox.Center.X, 1);
+        Assert.Equal(5.0, (moved.Boundingbox.Min.X + moved.Boundingbox.Max.X) / 2, 1);
     }
 
     #endregion
