@@ -16,13 +16,6 @@ public class FieldTests
 
     private static FieldGoo Goo(Field field) => new FieldGoo(field);
 
-    private static void Click(GH_DocumentObject obj, string text)
-    {
-        var menu = new ToolStripDropDown();
-        obj.AppendAdditionalMenuItems(menu);
-        menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text).PerformClick();
-    }
-
     [Fact]
     public void ConstantIsTheSameEverywhere()
     {
@@ -46,9 +39,9 @@ public class FieldTests
     {
         var component = new Field_FromExpression();
         component.Params.RegisterInputParam(component.CreateParameter(GH_ParameterSide.Input, 1)); // v1, a number
-        Click(component, "Add Field input");  // v2
-        Click(component, "Add Point input");  // v3
-        Click(component, "Add Vector input"); // v4
+        Host.Click(component, "Add Field input");  // v2
+        Host.Click(component, "Add Point input");  // v3
+        Host.Click(component, "Add Vector input"); // v4
         Assert.Equal(new[] { "Ex", "v1", "v2", "v3", "v4" }, component.Params.Input.Select(p => p.NickName));
 
         Host.Solve(component, "v1*v2 + dot(v3, v4) + length(vec3(x, y, z) - v3)",
@@ -72,7 +65,7 @@ public class FieldTests
     public void FieldFromPointsBlendsTheNearestSamples(string mode, int nearest, double maxDistance, float expected)
     {
         var component = new Field_FromPoints();
-        Click(component, mode);
+        Host.Click(component, mode);
         var points = new[] { new Point3d(0, 0, 0), new Point3d(2, 0, 0) };
         Host.Solve(component, points, new[] { 1.0, 3.0 }, -5.0, nearest, maxDistance);
 
@@ -125,7 +118,7 @@ public class FieldTests
     public void RemapValuesFollowsItsCurve(string mode, float expected, object control)
     {
         var component = new Field_RemapValues();
-        Click(component, mode);
+        Host.Click(component, mode);
         var inputs = new List<object> { Goo(Field.X()), 0.0, 1.0, 0.0, 2.0 };
         if (control != null)
             inputs.Add(control);
@@ -142,7 +135,7 @@ public class FieldTests
     public void RemapValuesReadBackKeepsItsModeAndControl(string mode, string control, float expected)
     {
         var saved = new Field_RemapValues();
-        Click(saved, mode);
+        Host.Click(saved, mode);
         var chunk = new GH_LooseChunk("component");
         saved.Write(chunk);
 

@@ -24,25 +24,6 @@ public class ImplicitTests
     private static (double, double, double, double, double, double) Corners(AABB b) =>
         (b.Min.X, b.Min.Y, b.Min.Z, b.Max.X, b.Max.Y, b.Max.Z);
 
-    // The unit cube [0, 1]³ as six quads, outward; without the +X face when open.
-    private static Rhino.Geometry.Mesh Cube(bool closed, double dx = 0)
-    {
-        var mesh = new Rhino.Geometry.Mesh();
-        for (int j = 0; j < 8; j++)
-            mesh.Vertices.Add(new Point3d((j & 1) + dx, (j >> 1) & 1, (j >> 2) & 1));
-        mesh.Faces.AddFace(0, 2, 3, 1);
-        mesh.Faces.AddFace(4, 5, 7, 6);
-        mesh.Faces.AddFace(0, 1, 5, 4);
-        mesh.Faces.AddFace(2, 6, 7, 3);
-        mesh.Faces.AddFace(0, 4, 6, 2);
-        if (closed) mesh.Faces.AddFace(1, 3, 7, 5);
-        return mesh;
-    }
-
-    private static IGH_PreviewArgs PreviewArgs(DisplayPipeline display) =>
-        new GH_PreviewArgs(null, display, new RhinoViewport(), 1, System.Drawing.Color.Black, System.Drawing.Color.Green,
-            new DisplayMaterial(), new DisplayMaterial());
-
     #region Primitives
 
     [Fact]
@@ -171,14 +152,14 @@ public class ImplicitTests
     [Fact]
     public void ImplicitFromMeshIsSignedWhenClosedAndUnsignedWhenOpen()
     {
-        var component = Host.Solve(new Implicit_FromMesh(), new List<Rhino.Geometry.Mesh> { Cube(closed: true) });
+        var component = Host.Solve(new Implicit_FromMesh(), new List<Rhino.Geometry.Mesh> { Host.BoxMesh(new Point3d(0, 0, 0), new Point3d(1, 1, 1)) });
         var closed = Geo(component);
         Assert.Equal(-0.5f, At(closed, 0.5, 0.5, 0.5), 4);
         Assert.Equal(-0.1f, At(closed, 0.5, 0.5, 0.9), 4);
         Assert.Equal(1f, At(closed, 0.5, 0.5, 2), 4);
         Assert.Equal((0, 0, 0, 1, 1, 1), Corners(closed.AABB));
 
-        Host.Solve(component, new List<Rhino.Geometry.Mesh> { Cube(closed: false) });
+        Host.Solve(component, new List<Rhino.Geometry.Mesh> { Host.BoxMesh(new Point3d(0, 0, 0), new Point3d(1, 1, 1), closed: false) });
         var open = Geo(component);
         Assert.Contains("Input mesh is not closed; the resulting implicit's inside/outside (signed distance) may be unreliable or degenerate.",
             Host.Messages(component, GH_RuntimeMessageLevel.Warning));
@@ -189,7 +170,7 @@ public class ImplicitTests
     [Fact]
     public void ImplicitFromMeshUnionsAListOfMeshes()
     {
-        var both = Geo(Host.Solve(new Implicit_FromMesh(), new List<Rhino.Geometry.Mesh> { Cube(closed: true), Cube(closed: true, dx: 3) }));
+        var both = Geo(Host.Solve(new Implicit_FromMesh(), new List<Rhino.Geometry.Mesh> { Host.BoxMesh(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), Host.BoxMesh(new Point3d(3, 0, 0), new Point3d(4, 1, 1)) }));
         Assert.Equal(-0.5f, At(both, 0.5, 0.5, 0.5), 4);
         Assert.Equal(-0.5f, At(both, 3.5, 0.5, 0.5), 4);
         Assert.Equal(1f, At(both, 2, 0.5, 0.5), 4);
@@ -517,7 +498,7 @@ public class ImplicitTests
     {
         var component = Host.Solve(new Field_PreviewField2D(), new ImplicitGeometryGoo(Sphere(0, 0, 0, 2)));
         var display = new DisplayPipeline();
-        component.DrawViewportMeshes(PreviewArgs(display));
+        component.DrawViewportMeshes(Host.PreviewArgs(display));
 
         var section = (Rhino.Geometry.Mesh)display.Calls.Single(c => c.Name == "DrawMeshFalseColors").Arguments[0];
         Assert.True(section.Vertices.Count > 100);
@@ -559,7 +540,7 @@ public class ImplicitTests
         var param = new ImplicitGeometryParam();
         param.AddVolatileData(new GH_Path(0), 0, new ImplicitGeometryGoo(Sphere(0, 0, 0, 2), 0.2));
         var display = new DisplayPipeline();
-        param.DrawViewportMeshes(PreviewArgs(display));
+        param.DrawViewportMeshes(Host.PreviewArgs(display));
         var mesh = (Rhino.Geometry.Mesh)display.Calls.Single(c => c.Name == "DrawMeshShaded").Arguments[0];
         Assert.All(mesh.Vertices, v => Assert.InRange(Math.Sqrt(v.X * v.X + v.Y * v.Y + v.Z * v.Z), 1.9, 2.1));
 
@@ -576,7 +557,7 @@ public class ImplicitTests
         var param = new ImplicitGeometry2DParam();
         param.AddVolatileData(new GH_Path(0), 0, new ImplicitGeometry2DGoo(ImplicitGeometry2D.Circle(new Vector3(0, 0, 0), 2), 0.05));
         var display = new DisplayPipeline();
-        param.DrawViewportWires(PreviewArgs(display));
+        param.DrawViewportWires(Host.PreviewArgs(display));
         var contour = (Point3d[])display.Calls.Single(c => c.Name == "DrawPolyline").Arguments[0];
         Assert.All(contour, p => Assert.InRange(Math.Sqrt(p.X * p.X + p.Y * p.Y), 1.97, 2.03));
 

@@ -6,21 +6,6 @@ namespace Obsaria.Tests;
 /// </summary>
 public class RemeshTests
 {
-    // The unit cube [0, 1]³ as six outward quads.
-    private static Rhino.Geometry.Mesh Cube()
-    {
-        var mesh = new Rhino.Geometry.Mesh();
-        for (int j = 0; j < 8; j++)
-            mesh.Vertices.Add(new Point3d(j & 1, (j >> 1) & 1, (j >> 2) & 1));
-        mesh.Faces.AddFace(0, 2, 3, 1);
-        mesh.Faces.AddFace(4, 5, 7, 6);
-        mesh.Faces.AddFace(0, 1, 5, 4);
-        mesh.Faces.AddFace(2, 6, 7, 3);
-        mesh.Faces.AddFace(0, 4, 6, 2);
-        mesh.Faces.AddFace(1, 3, 7, 5);
-        return mesh;
-    }
-
     // A unit UV sphere: poles plus rings of quads, triangles at the poles.
     private static Rhino.Geometry.Mesh Sphere(int rings = 12, int segments = 24)
     {
@@ -54,7 +39,7 @@ public class RemeshTests
     [Fact]
     public void RemeshSharpKeepsTheCubesRidgesWithEdgesWithinMinAndMax()
     {
-        var component = Host.Solve(new Mesh_RemeshSharp(), Cube(), 0.0, 0.05, 0.3, 1.3, 45.0, true, false);
+        var component = Host.Solve(new Mesh_RemeshSharp(), Host.BoxMesh(new Point3d(0, 0, 0), new Point3d(1, 1, 1)), 0.0, 0.05, 0.3, 1.3, 45.0, true, false);
         var mesh = Host.Output<Rhino.Geometry.Mesh>(component);
 
         Assert.Empty(Host.Messages(component, GH_RuntimeMessageLevel.Error));
@@ -86,7 +71,7 @@ public class RemeshTests
     [InlineData(false, true, "Target Vertices must be at least 3.")]
     public void BadInputsShowTheirError(bool sharp, bool cube, string error)
     {
-        var mesh = cube ? Cube() : new Rhino.Geometry.Mesh();
+        var mesh = cube ? Host.BoxMesh(new Point3d(0, 0, 0), new Point3d(1, 1, 1)) : new Rhino.Geometry.Mesh();
         GH_Component component = sharp
             ? Host.Solve(new Mesh_RemeshSharp(), mesh, 0.0, 0.5, 0.1)
             : Host.Solve(new Mesh_RemeshSmooth(), mesh, 2);

@@ -50,13 +50,6 @@ public class VectorVolumeTests
         new Volume(ImplicitGeometry.Sphere(new Vector3(0, 0, 0), 1f), (float)voxelSize,
             new Region(new Vector3(-2, -2, -2), new Vector3(2, 2, 2)));
 
-    private static void Click(GH_DocumentObject obj, string text)
-    {
-        var menu = new ToolStripDropDown();
-        obj.AppendAdditionalMenuItems(menu);
-        menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text).PerformClick();
-    }
-
     [Fact]
     public void FromPointVectorsFillsTheGridAndReportsTheAmplitude()
     {
@@ -237,7 +230,7 @@ public class VectorVolumeTests
     public void SmoothFiltersTheVectors(string mode, bool reunitise)
     {
         var component = new VectorVolume_Smooth();
-        Click(component, mode);
+        Host.Click(component, mode);
         Host.Solve(component, Goo(Lattice(Rotation, 0.5, 8)), 1, 1, reunitise);
         var inside = At(Host.Output<VectorVolume>(component), 1, 0.5, 0);
         if (reunitise) AssertVector(-0.5 / Math.Sqrt(1.25), 1 / Math.Sqrt(1.25), 0, inside);

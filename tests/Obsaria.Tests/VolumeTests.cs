@@ -14,20 +14,6 @@ public class VolumeTests
         new Volume(ImplicitGeometry.Sphere(new Vector3(x, 0, 0), r), vs,
             new Region(new Vector3(x - 3, -3, -3), new Vector3(x + 3, 3, 3)));
 
-    private static Rhino.Geometry.Mesh BoxMesh(bool closed = true)
-    {
-        var mesh = new Rhino.Geometry.Mesh();
-        for (int i = 0; i < 8; i++)
-            mesh.Vertices.Add(new Point3d((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-        mesh.Faces.AddFace(0, 2, 3, 1);
-        mesh.Faces.AddFace(4, 5, 7, 6);
-        mesh.Faces.AddFace(0, 1, 5, 4);
-        mesh.Faces.AddFace(2, 6, 7, 3);
-        mesh.Faces.AddFace(0, 4, 6, 2);
-        if (closed) mesh.Faces.AddFace(1, 3, 7, 5);
-        return mesh;
-    }
-
     private static float At(Volume v, double x, double y = 0, double z = 0)
     {
         v.SampleAtPoints(new[] { new Vector3(x, y, z) }, out float[] values, out _);
@@ -38,23 +24,12 @@ public class VolumeTests
 
     private static VolumeGoo Goo(Volume v) => new VolumeGoo(v);
 
-    private static void Click(GH_DocumentObject obj, string text)
-    {
-        var menu = new ToolStripDropDown();
-        obj.AppendAdditionalMenuItems(menu);
-        menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text).PerformClick();
-    }
-
     private static string TempFolder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "obsaria-vol-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
     }
-
-    private static IGH_PreviewArgs PreviewArgs(DisplayPipeline display) =>
-        new GH_PreviewArgs(null, display, new RhinoViewport(), 1, System.Drawing.Color.Black, System.Drawing.Color.Green,
-            new DisplayMaterial(), new DisplayMaterial());
 
     #region Creation
 
@@ -79,14 +54,14 @@ public class VolumeTests
     [Fact]
     public void FromMeshBuildsTheBoxAndWarnsWhenOpen()
     {
-        var c = Host.Solve(new ScalarVolume_CreateFromMesh(), BoxMesh(), 0.1, 3.0);
+        var c = Host.Solve(new ScalarVolume_CreateFromMesh(), Host.BoxMesh(new Point3d(-1, -1, -1), new Point3d(1, 1, 1)), 0.1, 3.0);
         Volume v = Out(c);
         Assert.True(v.ActiveVoxelCount > 1000);
         Assert.Equal(0f, At(v, 1, 0.3, 0.2), 2);
         Assert.True(At(v, 0.7) < 0 && At(v, 1.2) > 0);
         Assert.Empty(Host.Messages(c, GH_RuntimeMessageLevel.Warning));
 
-        c = Host.Solve(new ScalarVolume_CreateFromMesh(), BoxMesh(false), 0.1, 3.0);
+        c = Host.Solve(new ScalarVolume_CreateFromMesh(), Host.BoxMesh(new Point3d(-1, -1, -1), new Point3d(1, 1, 1), closed: false), 0.1, 3.0);
         Assert.Single(Host.Messages(c, GH_RuntimeMessageLevel.Warning));
     }
 
@@ -296,9 +271,9 @@ public class VolumeTests
     [InlineData("Median")]
     public void SmoothRoundsTheCornersOnlyWhereTheMaskLets(string mode)
     {
-        Volume box = new Volume(BoxMesh(), 0.1f, 3f);
+        Volume box = new Volume(Host.BoxMesh(new Point3d(-1, -1, -1), new Point3d(1, 1, 1)), 0.1f, 3f);
         var c = new ScalarVolume_Smooth();
-        if (mode != "Gaussian") Click(c, mode);
+        if (mode != "Gaussian") Host.Click(c, mode);
         Volume all = Out(Host.Solve(c, Goo(box), 1.0));
         Assert.True(At(all, 1, 1, 1) > At(box, 1, 1, 1) + 0.01f);
         Assert.True(At(all, -1, -1, -1) > At(box, -1, -1, -1) + 0.01f);
@@ -317,7 +292,7 @@ public class VolumeTests
     public void RelaxShrinksASphere(string mode)
     {
         var c = new ScalarVolume_Relax();
-        if (mode != "Laplacian") Click(c, mode);
+        if (mode != "Laplacian") Host.Click(c, mode);
         Volume r = Out(Host.Solve(c, Goo(Sphere()), 5));
         Assert.True(At(r, 2) > 0.01f);
         Assert.Equal(At(Sphere(), 2), At(Out(Host.Solve(c, Goo(Sphere()), -3)), 2), 4);
@@ -329,7 +304,7 @@ public class VolumeTests
     public void GrowShrinkMovesTheSurfaceAVoxelPerIteration(string mode, float expected)
     {
         var c = new ScalarVolume_GrowShrink();
-        if (mode != null) Click(c, mode);
+        if (mode != null) Host.Click(c, mode);
         Assert.Equal(expected, At(Out(Host.Solve(c, Goo(Sphere()), 2)), 2), 1);
     }
 
@@ -393,14 +368,14 @@ public class VolumeTests
     {
         var c = Host.Solve(new ScalarVolume_Preview(), Goo(Sphere()), null, 20, 1.0, 0.5, 0.2);
         var display = new DisplayPipeline();
-        c.DrawViewportMeshes(PreviewArgs(display));
+        c.DrawViewportMeshes(Host.PreviewArgs(display));
         var section = (Rhino.Geometry.Mesh)display.Calls.Single(d => d.Name == "DrawMeshFalseColors").Arguments[0];
         Assert.InRange(section.Faces.Count, 20, 400);
         Assert.Contains(display.Calls, d => d.Name == "DrawPolyline");
 
         Host.Solve(c, new object[] { null });
         display = new DisplayPipeline();
-        c.DrawViewportMeshes(PreviewArgs(display));
+        c.DrawViewportMeshes(Host.PreviewArgs(display));
         Assert.DoesNotContain(display.Calls, d => d.Name == "DrawPolyline");
         Assert.All(display.Calls.Where(d => d.Name == "DrawMeshFalseColors"),
             d => Assert.Equal(0, ((Rhino.Geometry.Mesh)d.Arguments[0]).Faces.Count));
@@ -412,7 +387,7 @@ public class VolumeTests
         var param = new VolumeParam();
         param.AddVolatileData(new GH_Path(0), 0, Goo(Sphere()));
         var display = new DisplayPipeline();
-        param.DrawViewportMeshes(PreviewArgs(display));
+        param.DrawViewportMeshes(Host.PreviewArgs(display));
         var mesh = (Rhino.Geometry.Mesh)display.Calls.Single(d => d.Name == "DrawMeshShaded").Arguments[0];
         Assert.Equal(2.0, mesh.GetBoundingBox(true).Max.Y, 1);
 
