@@ -140,4 +140,14 @@ public class PluginTests
         read.Read(new GH_LooseChunk("older"));
         Assert.Equal(first, read.Message);
     }
+
+    // The 3D viewer window can't open here (Eto has no platform), so Preview Field 3D is followed
+    // up to the window: a field the engine never made is refused before one is opened.
+    [Fact]
+    public void PreviewField3DRefusesAFieldWithoutAnEngineHandle()
+    {
+        var component = Host.Solve(new Field_PreviewField3D(), new FieldGoo());
+        Assert.Equal(new[] { "Input Field has no native handle — cannot render." },
+            Host.Messages(component, GH_RuntimeMessageLevel.Warning));
+    }
 }
