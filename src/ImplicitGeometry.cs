@@ -24,7 +24,6 @@ namespace Obsaria
         private const float meshBandwidth = 3f;
 
         #region Native DLL Interactions
-        [DllImport("ObsariaRuntime.dll", CallingConvention = CallingConvention.Cdecl)] static extern IntPtr Field_Copy(IntPtr field); // 1 Arg
 
         [DllImport("ObsariaRuntime.dll", CallingConvention = CallingConvention.Cdecl)] static extern IntPtr ImplicitGeometry_Sphere(in Vector3 center, float radius); // 2 Args
         [DllImport("ObsariaRuntime.dll", CallingConvention = CallingConvention.Cdecl)] static extern IntPtr ImplicitGeometry_Capsule(in Vector3 start, in Vector3 end, float radius); // 3 Args
@@ -87,17 +86,18 @@ namespace Obsaria
         /// Copy: the engine shares the immutable node and the AABB is copied, so changing one
         /// instance never changes the other.
         /// </summary>
-        public ImplicitGeometry(ImplicitGeometry other) : base()
+        public ImplicitGeometry(ImplicitGeometry other)
+            : base(other ?? throw new ArgumentNullException(nameof(other), "Source ImplicitGeometry cannot be null."))
         {
-            if (other == null)
-            { throw new ArgumentNullException(nameof(other), "Source ImplicitGeometry cannot be null."); }
-
-            this.registry_handle = Field_Copy(other.RegistryHandle);
-
-            if (registry_handle == IntPtr.Zero)
-            { throw new Exception("Failed to copy ImplicitGeometry."); }
-
             this.boundingBox = new AABB(other.boundingBox.Min, other.boundingBox.Max);
+        }
+
+        /// <summary>
+        /// Shares the field's node, through Field's copy, with the given bounds.
+        /// </summary>
+        private ImplicitGeometry(Field field, AABB bounds) : base(field)
+        {
+            boundingBox = bounds;
         }
 
         /// <summary>
@@ -225,11 +225,7 @@ namespace Obsaria
             if (!field.TryGetAabb(out Vector3 min, out Vector3 max) || !IsFinite(min) || !IsFinite(max))
             { return false; }
 
-            IntPtr registryHandle = Field_Copy(field.RegistryHandle);
-            if (registryHandle == IntPtr.Zero)
-            { return false; }
-
-            geometry = new ImplicitGeometry(registryHandle, new AABB(min, max));
+            geometry = new ImplicitGeometry(field, new AABB(min, max));
             return true;
         }
 
