@@ -243,8 +243,7 @@ public class VectorVolumeTests
         var section = new Rectangle3d(Plane.WorldXY, new Interval(-2, 2), new Interval(-2, 2));
         var component = Host.Solve(new VectorVolume_Preview(), Goo(Lattice(Rotation)), section, 4, 0.5);
         var display = new DisplayPipeline();
-        component.DrawViewportWires(new GH_PreviewArgs(null, display, new RhinoViewport(), 1, System.Drawing.Color.Black,
-            System.Drawing.Color.Green, new DisplayMaterial(), new DisplayMaterial()));
+        component.DrawViewportWires(Host.PreviewArgs(display));
 
         var arrows = display.Calls.Where(c => c.Name == "DrawArrow").Select(c => (Line)c.Arguments[0]).ToList();
         Assert.Equal(16, arrows.Count);
