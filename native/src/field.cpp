@@ -166,8 +166,14 @@ Contours marchingSquares(const std::vector<float>& v, int nx, int ny, V3 origin,
             if (cur == start) break;
             k = nextSeg(cur);
         }
-        for (int64_t e : chain) out.points.push_back(edgePoint(e));
-        out.counts.push_back(int32_t(chain.size()));
+        // A sample exactly on the surface ends two edges at one point: keep it once.
+        size_t begin = out.points.size();
+        for (int64_t e : chain) {
+            V3 p = edgePoint(e);
+            const V3* q = out.points.size() == begin ? nullptr : &out.points.back();
+            if (!q || p.x != q->x || p.y != q->y || p.z != q->z) out.points.push_back(p);
+        }
+        out.counts.push_back(int32_t(out.points.size() - begin));
     };
     // Open chains start at an end (an edge used once), then what is left are closed loops.
     for (size_t k = 0; k < segs.size(); ++k) {

@@ -41,14 +41,6 @@ Aabb meet(const Aabb& a, const Aabb& b) {
 
 V3 centre(const Aabb& b) { return (b.mn + b.mx) * 0.5f; }
 
-// Exact SDF of the axis-aligned box [mn, mx].
-float sdBox(V3 p, V3 mn, V3 mx) {
-    V3 c = (mn + mx) * 0.5f, h = (mx - mn) * 0.5f;
-    V3 q{std::fabs(p.x - c.x) - h.x, std::fabs(p.y - c.y) - h.y, std::fabs(p.z - c.z) - h.z};
-    V3 o = vmax(q, {0, 0, 0});
-    return length(o) + std::min(std::max(q.x, std::max(q.y, q.z)), 0.0f);
-}
-
 // A node that knows its bounds at construction.
 struct Bounded : Node {
     Aabb box;

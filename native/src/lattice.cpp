@@ -172,12 +172,6 @@ float minScale(const Mat4& t) {
     return s;
 }
 
-float sdBox(V3 p, V3 mn, V3 mx) {
-    V3 c = (mn + mx) * 0.5f, h = (mx - mn) * 0.5f;
-    V3 q{std::fabs(p.x - c.x) - h.x, std::fabs(p.y - c.y) - h.y, std::fabs(p.z - c.z) - h.z};
-    return length(vmax(q, {0, 0, 0})) + std::min(std::max(q.x, std::max(q.y, q.z)), 0.0f);
-}
-
 struct Instances : Lattice {
     NodeP base;
     V3 lo, hi;

@@ -25,6 +25,12 @@ inline V3 cross(V3 a, V3 b) { return {a.y * b.z - a.z * b.y, a.z * b.x - a.x * b
 inline float length(V3 a) { return std::sqrt(dot(a, a)); }
 inline V3 vmin(V3 a, V3 b) { return {std::min(a.x, b.x), std::min(a.y, b.y), std::min(a.z, b.z)}; }
 inline V3 vmax(V3 a, V3 b) { return {std::max(a.x, b.x), std::max(a.y, b.y), std::max(a.z, b.z)}; }
+// Exact SDF of the axis-aligned box [mn, mx].
+inline float sdBox(V3 p, V3 mn, V3 mx) {
+    V3 c = (mn + mx) * 0.5f, h = (mx - mn) * 0.5f;
+    V3 q{std::fabs(p.x - c.x) - h.x, std::fabs(p.y - c.y) - h.y, std::fabs(p.z - c.z) - h.z};
+    return length(vmax(q, {0, 0, 0})) + std::min(std::max(q.x, std::max(q.y, q.z)), 0.0f);
+}
 
 // Row-major 4x4, column vectors: p' = M * [x y z 1]^T, translation in m[0..2][3].
 struct Mat4 {

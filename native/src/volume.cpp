@@ -132,15 +132,18 @@ OBS_EXPORT void* ScalarVolume_CreateFromField(void* field, float vs, const obs::
         const Coord hi(int(std::floor(region->max.x / vs)), int(std::floor(region->max.y / vs)), int(std::floor(region->max.z / vs)));
         GridP g = createLevelSet<FloatGrid>(vs, bw);
         if (lo.x() > hi.x() || lo.y() > hi.y() || lo.z() > hi.z()) return wrapGrid(g);
+        // The region clips the field like a box, sampled a band past its faces, so a cut closes on them.
+        const int pad = int(std::ceil(bw));
         // Each thread fills a tree of its own; the trees hold disjoint voxels and are merged at the end.
         tbb::enumerable_thread_specific<FloatTree> trees([&] { return FloatTree(band); });
-        tbb::parallel_for(tbb::blocked_range<int>(lo.x(), hi.x() + 1), [&](const tbb::blocked_range<int>& r) {
+        tbb::parallel_for(tbb::blocked_range<int>(lo.x() - pad, hi.x() + pad + 1), [&](const tbb::blocked_range<int>& r) {
             FloatTree& t = trees.local();
             tree::ValueAccessor<FloatTree> acc(t);
             for (int i = r.begin(); i < r.end(); ++i)
-                for (int j = lo.y(); j <= hi.y(); ++j)
-                    for (int k = lo.z(); k <= hi.z(); ++k) {
-                        float d = n.eval({i * vs, j * vs, k * vs});
+                for (int j = lo.y() - pad; j <= hi.y() + pad; ++j)
+                    for (int k = lo.z() - pad; k <= hi.z() + pad; ++k) {
+                        obs::V3 p{i * vs, j * vs, k * vs};
+                        float d = std::max(n.eval(p), obs::sdBox(p, region->min, region->max));
                         if (std::fabs(d) < band) acc.setValueOn(Coord(i, j, k), d);
                     }
         });

@@ -470,17 +470,27 @@ public class ImplicitTests
         Assert.All(mesh.Vertices, v => Assert.InRange(Math.Sqrt(v.X * v.X + v.Y * v.Y + v.Z * v.Z), 1.95, 2.05));
         var box = mesh.GetBoundingBox(true);
         Assert.InRange(box.Max.X, 1.95, 2.05);
+
+        // A box that cuts the sphere at x = 1 keeps the part inside, capped on the box face.
+        var cut = Host.Output<Rhino.Geometry.Mesh>(Host.Solve(new Implicit_GenerateMesh(), Sphere(0, 0, 0, 2), 0.1,
+            new Box(new BoundingBox(-5, -5, -5, 1, 5, 5))));
+        static double R(Point3f v) => Math.Sqrt(v.X * v.X + v.Y * v.Y + v.Z * v.Z);
+        Assert.All(cut.Vertices, v => Assert.True(Math.Abs(R(v) - 2) < 0.05 || Math.Abs(v.X - 1) < 0.1 && R(v) < 2.05));
+        Assert.InRange(cut.GetBoundingBox(true).Max.X, 0.95, 1.05);
+        Assert.Contains(cut.Vertices, v => Math.Abs(v.X - 1) < 0.1 && R(v) < 1.5);
     }
 
     [Fact]
     public void ContourTracesTheSectionThroughTheMiddle()
     {
-        var curves = Host.Outputs(Host.Solve(new Implicit_Contour(), Sphere(0, 0, 1, 2), null, 0.05, 0.5));
+        // Radius 3 at 0.05 puts grid samples exactly on the surface.
+        var curves = Host.Outputs(Host.Solve(new Implicit_Contour(), Sphere(0, 0, 0, 3), null, 0.05, 0.5));
         object curve = Assert.Single(curves);
         var contour = curve is PolylineCurve polylineCurve ? polylineCurve.ToPolyline() : (Polyline)curve;
         Assert.True(contour.Count > 20);
-        Assert.All(contour, p => Assert.Equal(1, p.Z, 3));
-        Assert.All(contour, p => Assert.InRange(Math.Sqrt(p.X * p.X + p.Y * p.Y), 1.97, 2.03));
+        Assert.Equal(contour[0], contour[contour.Count - 1]);
+        Assert.All(contour, p => Assert.Equal(0, p.Z, 3));
+        Assert.All(contour, p => Assert.InRange(Math.Sqrt(p.X * p.X + p.Y * p.Y), 2.97, 3.03));
     }
 
     [Fact]
