@@ -132,8 +132,9 @@ OBS_EXPORT void* ScalarVolume_CreateFromField(void* field, float vs, const obs::
         const Coord hi(int(std::floor(region->max.x / vs)), int(std::floor(region->max.y / vs)), int(std::floor(region->max.z / vs)));
         GridP g = createLevelSet<FloatGrid>(vs, bw);
         if (lo.x() > hi.x() || lo.y() > hi.y() || lo.z() > hi.z()) return wrapGrid(g);
-        // The region clips the field like a box, sampled a band past its faces, so a cut closes on them.
-        const int pad = int(std::ceil(bw));
+        // The region clips the field like a box, sampled one voxel past its faces, so a cut closes on them
+        // and the volume keeps to the box whatever the bandwidth.
+        const int pad = 1;
         // Each thread fills a tree of its own; the trees hold disjoint voxels and are merged at the end.
         tbb::enumerable_thread_specific<FloatTree> trees([&] { return FloatTree(band); });
         tbb::parallel_for(tbb::blocked_range<int>(lo.x() - pad, hi.x() + pad + 1), [&](const tbb::blocked_range<int>& r) {

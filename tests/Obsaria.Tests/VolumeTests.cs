@@ -45,6 +45,13 @@ public class VolumeTests
         Assert.Equal(-0.6f, At(v, 0), 3);  // deep inside: minus the band half-width
         Assert.Equal(0.6f, At(v, 2.9), 3);
 
+        // A wide band still keeps to the box: nothing active two voxels or more past its faces.
+        c = Host.Solve(new ScalarVolume_CreateFromField(), new FieldGoo(ImplicitGeometry.Sphere(new Vector3(0, 0, 0), 1f)), 0.25,
+            new Box(new BoundingBox(-1, -1, -1, 1, 1, 1)), 50.0);
+        v = Out(c);
+        Assert.True(v.ActiveVoxelCoordinates.All(x => Math.Abs(x) < 1.5f));
+        Assert.Equal(-1f, At(v, 0), 3);
+
         var flat = new Box(new BoundingBox(-3, -3, 0, 3, 3, 0));
         c = Host.Solve(new ScalarVolume_CreateFromField(), new FieldGoo(ImplicitGeometry.Sphere(new Vector3(0, 0, 0), 2f)), 0.2, flat, 3.0);
         Assert.Empty(Host.Outputs(c));
