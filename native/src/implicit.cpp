@@ -168,9 +168,6 @@ struct BlendN : Bounded {
 template <class T, class... A>
 void* make(A&&... args) { return wrap(std::make_shared<T>(std::forward<A>(args)...)); }
 
-template <class T>
-void* finish(std::shared_ptr<T> n) { return wrap(std::move(n)); }
-
 // Folded bounds of a list: union, or intersection; round unions grow by the fillet at the centre.
 void* list(void* const* hs, uint32_t n, void* rh, bool unionOp) {
     if (!hs || n == 0) return nullptr;
@@ -188,7 +185,7 @@ void* list(void* const* hs, uint32_t n, void* rh, bool unionOp) {
         f->box = i == 0 ? b : unionOp ? unite(f->box, b) : meet(f->box, b);
     }
     if (unionOp && f->r && f->box.ok) f->box = grow(f->box, f->r->eval(centre(f->box)));
-    return finish(f);
+    return wrap(f);
 }
 
 void* binary(void* ha, void* hb, Binary::Op op) {
@@ -199,7 +196,7 @@ void* binary(void* ha, void* hb, Binary::Op op) {
     n->b = *node(hb);
     Aabb a = boundsOf(*n->a), b = boundsOf(*n->b);
     n->box = op == Binary::Min ? unite(a, b) : op == Binary::Max ? meet(a, b) : a;
-    return finish(n);
+    return wrap(n);
 }
 
 }  // namespace
@@ -237,7 +234,7 @@ OBS_EXPORT void* ImplicitGeometry_Plane(const V3* o, const V3* n) {
         auto h = std::make_shared<HalfSpace>();
         h->o = *o;
         h->n = *n * (1.0f / length(*n));
-        return finish(h);
+        return wrap(h);
     });
 }
 
@@ -262,7 +259,7 @@ OBS_EXPORT void* ImplicitGeometry_ClipToBox(void* f, const Mat4* worldToBox, con
             b.mx = vmax(b.mx, q);
         }
         c->box = meet(b, boundsOf(*c->f));
-        return finish(c);
+        return wrap(c);
     });
 }
 
@@ -280,7 +277,7 @@ OBS_EXPORT void* ImplicitGeometry_FromScalarVolume(void* sv) {
             s->box = {{float(wb.min().x()), float(wb.min().y()), float(wb.min().z())},
                       {float(wb.max().x()), float(wb.max().y()), float(wb.max().z())}, true};
         }
-        return finish(s);
+        return wrap(s);
     });
 }
 
@@ -296,7 +293,7 @@ OBS_EXPORT void* ImplicitGeometry_RoundDifference(void* a, void* b, void* r) {
         d->b = *node(b);
         d->r = *node(r);
         d->box = boundsOf(*d->a);
-        return finish(d);
+        return wrap(d);
     });
 }
 
@@ -319,7 +316,7 @@ OBS_EXPORT void* ImplicitGeometry_Offset(void* a, void* o) {
         n->o = *node(o);
         n->box = boundsOf(*n->a);
         if (n->box.ok) n->box = grow(n->box, n->o->eval(centre(n->box)));
-        return finish(n);
+        return wrap(n);
     });
 }
 
@@ -330,7 +327,7 @@ OBS_EXPORT void* ImplicitGeometry_Shell(void* a, void* t) {
         n->a = *node(a);
         n->t = *node(t);
         n->box = boundsOf(*n->a);
-        return finish(n);
+        return wrap(n);
     });
 }
 
@@ -344,7 +341,7 @@ OBS_EXPORT void* ImplicitGeometry_Blend(void* a, void* b, void* t, void* bulge) 
         n->bulge = *node(bulge);
         n->box = unite(boundsOf(*n->a), boundsOf(*n->b));
         if (n->box.ok) n->box = grow(n->box, n->bulge->eval(centre(n->box)));
-        return finish(n);
+        return wrap(n);
     });
 }
 
@@ -356,6 +353,6 @@ OBS_EXPORT void* ImplicitGeometry_Morph(void* a, void* b, void* t) {
         n->b = *node(b);
         n->t = *node(t);
         n->box = unite(boundsOf(*n->a), boundsOf(*n->b));
-        return finish(n);
+        return wrap(n);
     });
 }

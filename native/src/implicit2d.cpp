@@ -73,9 +73,6 @@ struct Loft : Node {
     }
 };
 
-template <class T>
-void* finish(std::shared_ptr<T> n) { return wrap(std::move(n)); }
-
 }  // namespace
 }  // namespace obs
 
@@ -96,7 +93,7 @@ OBS_EXPORT void* ImplicitGeometry2D_Circle(const V3* c, float r) {
         auto n = std::make_shared<Circle>();
         n->c = *c;
         n->r = r;
-        return finish(n);
+        return wrap(n);
     });
 }
 
@@ -107,7 +104,7 @@ OBS_EXPORT void* ImplicitGeometry2D_Ring(const V3* c, float rin, float rout) {
         n->c = *c;
         n->mid = 0.5f * (rin + rout);
         n->half = 0.5f * std::fabs(rout - rin);
-        return finish(n);
+        return wrap(n);
     });
 }
 
@@ -122,7 +119,7 @@ OBS_EXPORT void* ImplicitGeometry2D_Polygon(const V3* c, uint32_t sides, float r
         }
         auto n = std::make_shared<Loops>();
         n->addLoop(v.data(), sides);
-        return finish(n);
+        return wrap(n);
     });
 }
 
@@ -131,7 +128,7 @@ OBS_EXPORT void* ImplicitGeometry2D_Polyline(const V3* pts, uint32_t count) {
         if (!pts || count < 3) return nullptr;
         auto n = std::make_shared<Loops>();
         n->addLoop(pts, count);
-        return n->edges.empty() ? nullptr : finish(n);
+        return n->edges.empty() ? nullptr : wrap(n);
     });
 }
 
@@ -144,7 +141,7 @@ OBS_EXPORT void* ImplicitGeometry2D_PolylineGroup(const V3* pts, const uint32_t*
             n->addLoop(pts + at, loopSizes[i]);
             at += loopSizes[i];
         }
-        return n->edges.empty() ? nullptr : finish(n);
+        return n->edges.empty() ? nullptr : wrap(n);
     });
 }
 
@@ -156,7 +153,7 @@ static void* rect(const V3* mn, const V3* mx, float r) {
     n->hx = 0.5f * std::fabs(mx->x - mn->x);
     n->hy = 0.5f * std::fabs(mx->y - mn->y);
     n->r = std::clamp(r, 0.0f, std::min(n->hx, n->hy));
-    return finish(n);
+    return wrap(n);
 }
 
 OBS_EXPORT void* ImplicitGeometry2D_Rectangle(const V3* mn, const V3* mx) { OBS_GUARD(nullptr, return rect(mn, mx, 0);); }
@@ -174,6 +171,6 @@ OBS_EXPORT void* ImplicitGeometry_Loft(void* a, void* b, float hA, float hB, voi
         n->bulge = *node(bulge);
         n->hA = hA;
         n->hB = hB;
-        return finish(n);
+        return wrap(n);
     });
 }
