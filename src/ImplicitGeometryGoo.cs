@@ -79,7 +79,9 @@ namespace Obsaria
 
             // Boundingbox reads Value, so this line depends on the base constructor having already
             // stored the geometry.
-            _minFeatureSize = Boundingbox.Diagonal.Length / DefaultMinFeatureFraction;
+            _minFeatureSize = Boundingbox.Diagonal.Length > 0
+                ? Boundingbox.Diagonal.Length / DefaultMinFeatureFraction
+                : 1.0;
         }
 
         /// <summary>
@@ -100,10 +102,11 @@ namespace Obsaria
             Volume sourceVolume) : base(data)
         {
             // Zero or negative sizes fall back to the diagonal divided by
-            // DefaultMinFeatureFraction, so meshing never runs with a non-positive step.
+            // DefaultMinFeatureFraction, or to 1 for an empty box, so meshing never runs with a
+            // non-positive step.
             _minFeatureSize = minFeatureSize > 0
                 ? minFeatureSize
-                : Boundingbox.Diagonal.Length / DefaultMinFeatureFraction;
+                : Boundingbox.Diagonal.Length > 0 ? Boundingbox.Diagonal.Length / DefaultMinFeatureFraction : 1.0;
 
             // The source volume is kept for preview only and is shared, not copied; the duplicate
             // below passes on the same reference.

@@ -1447,7 +1447,7 @@ namespace Obsaria
       // The corner diameter is capped at the shorter side, so a very small rectangle degrades to a
       // pill shape instead of overlapping arcs.
       float d = Math.Min(radius * 2f, Math.Min(r.Width, r.Height));
-      var path = new GraphicsPath();
+      using var path = new GraphicsPath();
       path.AddArc(r.X, r.Y, d, d, 180f, 90f);
       path.AddArc(r.Right - d, r.Y, d, d, 270f, 90f);
       path.AddArc(r.Right - d, r.Bottom - d, d, d, 0f, 90f);
